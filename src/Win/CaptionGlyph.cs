@@ -1,0 +1,7 @@
+using System.Windows.Forms;
+
+namespace BrileVel.Win
+{
+    /// <summary>What a title-bar button glyph is drawn as.</summary>
+    enum CaptionGlyph { None, Minimize, Close }
+}
