@@ -4,6 +4,27 @@ using System.Runtime.Serialization;
 namespace BrileVel.Core
 {
     /// <summary>
+    /// The catalog at launcher/catalog.json: the environment, the launcher's own update, the
+    /// games and where fault reports go.
+    /// </summary>
+    [DataContract]
+    public sealed class Catalog
+    {
+        [DataMember(Name = "env")] public string Env;
+        [DataMember(Name = "launcher")] public LauncherEntry Launcher;
+        [DataMember(Name = "games")] public List<GameEntry> Games;
+        [DataMember(Name = "telemetry")] public TelemetryEntry Telemetry;
+    }
+
+    /// <summary>The Sentry-compatible DSNs fault reports are sent to; either may be absent.</summary>
+    [DataContract]
+    public sealed class TelemetryEntry
+    {
+        [DataMember(Name = "sentryDsn")] public string SentryDsn;
+        [DataMember(Name = "bugslyDsn")] public string BugslyDsn;
+    }
+
+    /// <summary>
     /// Launcher manifest entry: an update for the launcher itself.
     /// </summary>
     [DataContract]

@@ -25,6 +25,16 @@ namespace BrileVel.Win {
             this.AutoScaleMode = AutoScaleMode.None;
         }
 
+        // Mono's Windows Forms has no Control.DeviceDpi: there the screen's DPI stands in for it.
+        public new int DeviceDpi {
+            get {
+                try { return WindowsDeviceDpi(); }
+                catch (MissingMethodException) { using (Graphics g = CreateGraphics()) return (int)g.DpiX; }
+            }
+        }
+
+        private int WindowsDeviceDpi() { return base.DeviceDpi; }
+
         // All layout below is authored at 96 DPI and scaled once here by
         // factor = DeviceDpi / 96. Runs before Shown, so the window is re-centered on its
         // actual, post-scale size.

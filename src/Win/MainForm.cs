@@ -138,7 +138,7 @@ namespace BrileVel.Win
             });
 
             _hero.Controls.Add(_sidebar);
-            AddCaptionButtons(_hero, buttonBackground: true);
+            AddCaptionButtons(_hero, minimize: true);
             Controls.Add(_hero);
 
             MakeDraggable(_hero, _sidebar, brandPic, brandLabel, lib);
