@@ -82,7 +82,7 @@ namespace BrileVel.Core
                     string full = PathSafety.Resolve(gameDir, f.Path);
                     installed.Add(new StateFile { Path = f.Path, Size = f.Size, MtimeUtcTicks = File.GetLastWriteTimeUtc(full).Ticks, Md5 = f.Md5 });
                 }
-                try { Directory.Delete(download, true); } catch (Exception) { }
+                try { Directory.Delete(download, true); Directory.Delete(Path.Combine(work, "swap"), true); } catch (Exception) { }
             }
             foreach (string rel in plan.ToDelete)
                 FileOps.TryDelete(PathSafety.Resolve(gameDir, rel));
