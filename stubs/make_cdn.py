@@ -99,6 +99,9 @@ def main():
                                 "bugslyDsn": "http://fensania@localhost:%d/2" % a.port}
     if a.launcher:
         md5, size = blob(out, a.launcher[0])
+        if a.launcher_md5:  # the blob under the announced md5 holds the build, which then fails the check
+            blobs = os.path.join(out, "launcher", "blobs")
+            shutil.copy(os.path.join(blobs, md5 + ".gz"), os.path.join(blobs, a.launcher_md5 + ".gz"))
         catalog["launcher"] = {"version": a.launcher[1], "path": "launcher/blobs/", "size": size,
                                "md5": a.launcher_md5 or md5}
     os.makedirs(os.path.join(out, "launcher"), exist_ok=True)
