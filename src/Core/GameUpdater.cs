@@ -108,12 +108,12 @@ namespace BrileVel.Core
                     long before = done;
                     BlobFetcher.Fetch(_cdn, manifest.BlobBase, f.Md5, f.Size, f.Path, target, got =>
                     {
-                        if (progress != null) progress(new UpdateProgress { Phase = "download", DoneBytes = before + got, TotalBytes = plan.DownloadBytes, DoneFiles = files, TotalFiles = plan.ToDownload.Count });
+                        Report(progress, "download", before + got, plan.DownloadBytes, files, plan.ToDownload.Count);
                     }, ct);
                 }
                 done += f.Size;
                 files++;
-                if (progress != null) progress(new UpdateProgress { Phase = "download", DoneBytes = done, TotalBytes = plan.DownloadBytes, DoneFiles = files, TotalFiles = plan.ToDownload.Count });
+                Report(progress, "download", done, plan.DownloadBytes, files, plan.ToDownload.Count);
             }
         }
 
@@ -164,7 +164,7 @@ namespace BrileVel.Core
                     }
                 }
                 done += f.Size;
-                if (progress != null) progress(new UpdateProgress { Phase = "install", DoneBytes = done, TotalBytes = totalBytes, DoneFiles = i + 1, TotalFiles = files.Count });
+                Report(progress, "install", done, totalBytes, i + 1, files.Count);
             }
             foreach (string b in backups)
                 if (b != null) { try { _ops.DeleteIfExists(b); } catch (Exception) { } }
@@ -181,6 +181,11 @@ namespace BrileVel.Core
                 }
                 catch (Exception) { }
             }
+        }
+
+        private static void Report(Action<UpdateProgress> progress, string phase, long done, long total, int files, int totalFiles)
+        {
+            if (progress != null) progress(new UpdateProgress { Phase = phase, DoneBytes = done, TotalBytes = total, DoneFiles = files, TotalFiles = totalFiles });
         }
 
         private static string KindOf(Exception e)

@@ -34,13 +34,19 @@ namespace FensaNia.Tests
             for (int i = 0; i < pathsAndTexts.Length; i += 2)
             {
                 byte[] data = Encoding.UTF8.GetBytes(pathsAndTexts[i + 1]);
-                string md5 = Hash.ToHex(MD5.Create().ComputeHash(data));
-                var gz = new MemoryStream();
-                using (var z = new GZipStream(gz, CompressionMode.Compress)) z.Write(data, 0, data.Length);
-                Files["b/" + md5 + ".gz"] = gz.ToArray();
-                m.Files.Add(new ManifestFile { Path = pathsAndTexts[i], Size = data.Length, Md5 = md5 });
+                m.Files.Add(new ManifestFile { Path = pathsAndTexts[i], Size = data.Length, Md5 = Blob("b/", data) });
             }
             return m;
+        }
+
+        /// <summary>Stores data gzipped at blobBase + md5 + ".gz"; returns the md5.</summary>
+        public string Blob(string blobBase, byte[] data)
+        {
+            string md5 = Hash.ToHex(MD5.Create().ComputeHash(data));
+            var gz = new MemoryStream();
+            using (var z = new GZipStream(gz, CompressionMode.Compress)) z.Write(data, 0, data.Length);
+            Files[blobBase + md5 + ".gz"] = gz.ToArray();
+            return md5;
         }
 
         public int Count(string prefix)

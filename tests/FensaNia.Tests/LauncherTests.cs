@@ -120,10 +120,7 @@ namespace FensaNia.Tests
             Repo.StandinGame(fresh);
             var cdn = new FakeCdn();
             byte[] bytes = File.ReadAllBytes(fresh);
-            string md5 = Hash.Md5File(fresh);
-            var gz = new MemoryStream();
-            using (var z = new System.IO.Compression.GZipStream(gz, System.IO.Compression.CompressionMode.Compress)) z.Write(bytes, 0, bytes.Length);
-            cdn.Files["launcher/blobs/" + md5 + ".gz"] = gz.ToArray();
+            string md5 = cdn.Blob("launcher/blobs/", bytes);
             var catalog = new Catalog { Launcher = new LauncherEntry { Version = "9.9.9", Path = "launcher/blobs/", Size = bytes.Length, Md5 = md5 } };
             Assert.True(SelfUpdater.NeedsUpdate(catalog));
             Assert.False(SelfUpdater.NeedsUpdate(new Catalog { Launcher = new LauncherEntry { Version = LauncherEnv.Version } }));
