@@ -79,12 +79,16 @@ namespace BrileVel.Win {
             foreach (Control c in controls) {
                 c.MouseDown += (s, e) => {
                     if (e.Button == MouseButtons.Left) {
-                        // The mouse capture must be released first. Otherwise the control keeps
-                        // the capture and the fake caption click does not start a window move.
-                        ReleaseCapture();
-                        // This reports a left click on the caption, so Windows runs its own move
-                        // loop with snapping and multi-monitor handling.
-                        SendMessage(this.Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero);
+                        try {
+                            // The mouse capture must be released first. Otherwise the control keeps
+                            // the capture and the fake caption click does not start a window move.
+                            ReleaseCapture();
+                            // This reports a left click on the caption, so Windows runs its own move
+                            // loop with snapping and multi-monitor handling.
+                            SendMessage(this.Handle, WM_NCLBUTTONDOWN, (IntPtr)HTCAPTION, IntPtr.Zero);
+                        } catch (TypeLoadException) {
+                            // A host without user32 (Mono) has no move loop: the window stays put.
+                        }
                     }
                 };
             }

@@ -161,7 +161,7 @@ namespace BrileVel.Win {
         }
 
         /// <summary>The Start Menu's Programs folder; where the host names none, the place Windows keeps it under the roaming profile.</summary>
-        private static string StartMenuDir() {
+        public static string StartMenuDir() {
             string dir = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
             return dir.Length > 0 ? dir
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs");

@@ -628,7 +628,7 @@ namespace BrileVel.Win
                 // over the catalog entry's.
                 string exe = Path.Combine(_gameDir, _manifest?.Exe ?? _game.Exe);
                 if (!File.Exists(exe)) return;
-                string lnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), LauncherEnv.Brand.GameShortcutName(_game.Name) + ".lnk");
+                string lnk = Path.Combine(Installer.StartMenuDir(), LauncherEnv.Brand.GameShortcutName(_game.Name) + ".lnk");
                 if (force || !File.Exists(lnk))
                     Installer.CreateGameShortcuts(LauncherEnv.ExePath, _game, exe);
             }

@@ -55,15 +55,17 @@ namespace FensaNia.Tests
             Assert.Contains("x.txt", e.Message);
         }
 
-        [Fact]
-        public void AStalledBodyFailsTheReadAndDemotesTheMirror()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AStalledOrBrokenBodyFailsTheReadAndDemotesTheMirror(bool stall)
         {
-            var cdn = new FakeCdn { StallHost = "a.test" };
+            var cdn = stall ? new FakeCdn { StallHost = "a.test" } : new FakeCdn { ResetHost = "a.test" };
             var m = cdn.Publish("1", "a.bin", "payload");
             CdnClient client = cdn.Client("http://a.test/", "http://b.test/");
             string target = Path.Combine(Temp.Dir(), "a.bin");
 
-            // The first attempt stalls on a.test, which demotes it; the retry comes from b.test.
+            // The first attempt stalls or is reset mid-body on a.test, which demotes it; the retry comes from b.test.
             BlobFetcher.Fetch(client, m.BlobBase, m.Files[0].Md5, m.Files[0].Size, "a.bin", target, null, CancellationToken.None);
 
             Assert.Equal("payload", File.ReadAllText(target));

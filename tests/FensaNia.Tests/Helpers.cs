@@ -15,12 +15,12 @@ using Xunit;
 
 namespace FensaNia.Tests
 {
-    /// <summary>An in-process CDN: files by relative path, with a request log and a stalled or failing base.</summary>
+    /// <summary>An in-process CDN: files by relative path, with a request log and a stalled, dead or resetting base.</summary>
     public sealed class FakeCdn : HttpMessageHandler
     {
         public readonly ConcurrentDictionary<string, byte[]> Files = new ConcurrentDictionary<string, byte[]>();
         public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
-        public string DeadHost, StallHost;
+        public string DeadHost, StallHost, ResetHost;
 
         public CdnClient Client(params string[] bases)
         {
@@ -63,7 +63,8 @@ namespace FensaNia.Tests
             if (request.RequestUri.Host == DeadHost) return Task.FromResult(new HttpResponseMessage(HttpStatusCode.BadGateway));
             byte[] body;
             if (!Files.TryGetValue(path, out body)) return Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
-            Stream s = request.RequestUri.Host == StallHost ? (Stream)new StallingStream() : new MemoryStream(body);
+            Stream s = request.RequestUri.Host == StallHost ? new StallingStream()
+                : request.RequestUri.Host == ResetHost ? (Stream)new ResettingStream() : new MemoryStream(body);
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StreamContent(s) });
         }
 
@@ -73,6 +74,15 @@ namespace FensaNia.Tests
             public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct)
             {
                 return Task.Delay(Timeout.Infinite, ct).ContinueWith(_ => 0);
+            }
+        }
+
+        private sealed class ResettingStream : MemoryStream
+        {
+            public override int Read(byte[] buffer, int offset, int count) { throw new IOException("connection reset"); }
+            public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct)
+            {
+                return Task.FromException<int>(new IOException("connection reset"));
             }
         }
     }
