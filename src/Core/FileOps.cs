@@ -13,11 +13,11 @@ namespace BrileVel.Core
             File.Delete(path);
         }
 
-        /// <summary>Best effort: a file that can't be deleted now is left for a later run.</summary>
-        public static bool TryDelete(string path)
+        /// <summary>Best effort: a file that can't be deleted stays where it is, and no error is raised.</summary>
+        public static void TryDelete(string path)
         {
-            try { DeleteIfExists(path); return true; }
-            catch (Exception) { return false; }
+            try { DeleteIfExists(path); }
+            catch (Exception) { }
         }
     }
 }

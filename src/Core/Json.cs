@@ -9,20 +9,17 @@ namespace BrileVel.Core
     /// </summary>
     public static class Json
     {
-        private static readonly DataContractJsonSerializerSettings Settings =
-            new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true };
-
         public static T Parse<T>(string text)
         {
             using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(text)))
-                return (T)new DataContractJsonSerializer(typeof(T), Settings).ReadObject(ms);
+                return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(ms);
         }
 
         public static string Write<T>(T value)
         {
             using (var ms = new MemoryStream())
             {
-                new DataContractJsonSerializer(typeof(T), Settings).WriteObject(ms, value);
+                new DataContractJsonSerializer(typeof(T)).WriteObject(ms, value);
                 return Encoding.UTF8.GetString(ms.ToArray());
             }
         }

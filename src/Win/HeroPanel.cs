@@ -81,8 +81,10 @@ namespace BrileVel.Win {
                 using (Font f = Theme.Ui(9f))
                     TextRenderer.DrawText(g, _progressText, f, new Rectangle(left, bar.Bottom + 6, textWidth, 20), Theme.TextDim, TextFormatFlags.Left | TextFormatFlags.EndEllipsis);
             }
+            // The status sits on the progress bar's row and grows upwards into the room under the
+            // name, so a long failure message keeps its end with the support code.
             using (Font f = Theme.Ui(10.5f))
-                TextRenderer.DrawText(g, _status, f, new Rectangle(left, bottom - 110, textWidth, 44), _statusColor,
+                TextRenderer.DrawText(g, _status, f, Rectangle.FromLTRB(left, y + 48 + 12, left + textWidth, bottom - 66), _statusColor,
                     TextFormatFlags.Left | TextFormatFlags.Bottom | TextFormatFlags.WordBreak);
             base.OnPaint(e);
         }

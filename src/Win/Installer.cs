@@ -35,11 +35,9 @@ namespace BrileVel.Win {
 
         /// <summary>Installs the running exe into the normalized folder and returns that root.</summary>
         public static string Install(string dir, bool desktop) {
-            string problem = Branding.ValidateInstallDir(dir);
-            if (problem != null) throw new ArgumentException(problem);
             string root = NormalizeInstallDir(dir);
             string dataRoot = GameDataLocation.DefaultDataRoot(root);
-            problem = GameDataLocation.ValidateDataRoot(dataRoot);
+            string problem = GameDataLocation.ValidateDataRoot(dataRoot);
             if (problem != null) throw new ArgumentException(problem);
 
             Directory.CreateDirectory(root);
@@ -128,7 +126,7 @@ namespace BrileVel.Win {
         public static void Uninstall(string root, Catalog catalog) {
             string games = Path.Combine(root, Branding.GamesDir);
             if (Directory.Exists(games)) Directory.Delete(games, true);
-            string dataRoot = FindDataRoot() ?? GameDataLocation.DefaultDataRoot(root);
+            string dataRoot = FindDataRoot();
             if (Directory.Exists(dataRoot)) Directory.Delete(dataRoot, true);
 
             string app = LauncherEnv.Brand.AppName + ".lnk";

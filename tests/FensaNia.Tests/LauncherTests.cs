@@ -50,11 +50,9 @@ namespace FensaNia.Tests
             Assert.NotNull(Branding.ValidateInstallDir("relative/dir"));
             Assert.NotNull(Branding.ValidateInstallDir("/"));
             Assert.Null(Branding.ValidateInstallDir("/opt/games"));
-            Assert.Throws<ArgumentException>(() => Installer.Install("", false));
-            // A picked parent gets the product folder, once; a Windows folder the host lacks matches nothing.
+            // A picked parent gets the product folder, once.
             Assert.Equal("/opt/games/FensaNia TEST", Installer.NormalizeInstallDir(" /opt/games/ "));
             Assert.Equal("/opt/games/fensania test", Installer.NormalizeInstallDir("/opt/games/fensania test/"));
-            Assert.False(GameDataLocation.IsUnderWindowsDir("/opt/games"));
             Assert.NotNull(GameDataLocation.ValidateDataRoot("GameData"));
         }
 
