@@ -121,7 +121,8 @@ namespace BrileVel.Win {
         // washed with a horizontal gradient of the background color so text stays legible.
         protected void SetBackdrop(Image img) {
             // The form takes ownership of img and disposes it in Dispose. The previous backdrop is
-            // replaced without being disposed here.
+            // disposed here.
+            if (_backdrop != null && _backdrop != img) _backdrop.Dispose();
             _backdrop = img;
             if (_backdropCache != null) {
                 _backdropCache.Dispose();

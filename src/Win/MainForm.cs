@@ -299,12 +299,13 @@ namespace BrileVel.Win
                         }
                     }
                     // With no manifest, an installed game can still be played at its current
-                    // version. Otherwise there is nothing to install from.
+                    // version, and auto-play starts it. Otherwise there is nothing to install from.
                     if (manifest == null)
                     {
                         Ui(() => SetMode(installed ? Mode.Ready : Mode.Failed,
                             ErrorReporter.WithCode(installed ? "Không kết nối được máy chủ cập nhật — vẫn chơi được bản đang cài (" + _state.Version + ")."
                                                              : "Không kết nối được máy chủ cập nhật. Kiểm tra mạng rồi bấm Kiểm tra lại file.")));
+                        Ui(() => { if (installed && _autoPlay) OnPrimary(); });
                         return;
                     }
 
@@ -790,7 +791,8 @@ namespace BrileVel.Win
 
         private void Throttled(Action a)
         {
-            long now = Environment.TickCount;
+            // Stopwatch ticks stay positive; Environment.TickCount turns negative after 25 days up.
+            long now = Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000);
             // At most one UI update per 100 ms. A call that arrives within 100 ms of the last
             // accepted one is dropped, not queued, so the final progress value may never be shown.
             if (now - Interlocked.Read(ref _lastUiTick) < 100) return;
