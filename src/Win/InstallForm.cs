@@ -17,8 +17,8 @@ namespace BrileVel.Win {
         private readonly FlatButton _install;
 
         public InstallForm() {
-            Branding B = LauncherEnv.Brand;
-            Text = "Cài đặt " + B.AppName;
+            Branding brand = LauncherEnv.Brand;
+            Text = "Cài đặt " + brand.AppName;
             StartPosition = FormStartPosition.CenterScreen;
             SetBackdrop(Theme.EmbeddedBackground());
             ClientSize = new Size(600, 326);
@@ -26,13 +26,13 @@ namespace BrileVel.Win {
 
             PictureBox icon = new PictureBox { BackColor = Color.Transparent, Image = Icon.ToBitmap(), SizeMode = PictureBoxSizeMode.Zoom,
                 Bounds = new Rectangle(28, 26, 48, 48) };
-            Label title = new Label { BackColor = Color.Transparent, Text = "Cài đặt " + B.AppName, Font = Theme.Ui(16.0f, FontStyle.Bold), AutoSize = true,
+            Label title = new Label { BackColor = Color.Transparent, Text = "Cài đặt " + brand.AppName, Font = Theme.Ui(16.0f, FontStyle.Bold), AutoSize = true,
                 Location = new Point(88, 24) };
             Label sub = new Label { BackColor = Color.Transparent, Text = "FensaNia cài đặt và tự cập nhật game (Thanh Long Huyền Thoại). Không cần quyền quản trị.",
                 ForeColor = Theme.TextDim, AutoSize = false, Bounds = new Rectangle(90, 58, 490, 40) };
 
             Label lbl = new Label { BackColor = Color.Transparent, Text = "Thư mục cài đặt (game + dữ liệu tải về)", AutoSize = true, Location = new Point(28, 112) };
-            _dir = new TextBox { Text = B.DefaultInstallDir(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)),
+            _dir = new TextBox { Text = brand.DefaultInstallDir(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)),
                 Bounds = new Rectangle(28, 138, 438, 30), BackColor = Theme.Panel, ForeColor = Theme.Text,
                 BorderStyle = BorderStyle.FixedSingle };
             FlatButton browse = new FlatButton { Text = "Chọn…", Bounds = new Rectangle(476, 134, 96, 32) };
@@ -115,7 +115,7 @@ namespace BrileVel.Win {
                           + " desktop=" + _desktop.Checked + " v=" + LauncherEnv.Version);
                 // The first run starts from the installed copy with the install root as working
                 // directory.
-                ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(root, "FensaNia.exe"), "--first-run");
+                ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(root, Branding.LauncherExe), "--first-run");
                 psi.UseShellExecute = false;
                 psi.WorkingDirectory = root;
                 // The handle is released immediately; the installer does not wait for the launched
@@ -126,8 +126,8 @@ namespace BrileVel.Win {
                 Close();
             } catch (UnauthorizedAccessException) {
                 _error.Text = "Không có quyền ghi vào thư mục này — hãy chọn thư mục khác.";
-            } catch (ArgumentException kham) {
-                _error.Text = kham.Message;
+            } catch (ArgumentException ex) {
+                _error.Text = ex.Message;
             } catch (Exception ex) {
                 _error.Text = "Cài đặt thất bại: " + ex.Message;
             } finally {
