@@ -26,25 +26,24 @@ namespace BrileVel.Win {
         private const int TimeoutMs = 5000;
         private static int _sent;
         private static readonly Lazy<string> MachineIdLazy = new Lazy<string>(
-            () => BrileVel.Core.ErrorReport.MachineId(ReadMachineGuid()));
+            () => ErrorReport.MachineId(ReadMachineGuid()));
 
         /// Short code derived from the machine id. Never attributed to a Sentry user.
         public static string ShortCode {
-            get { return BrileVel.Core.ErrorReport.ShortCode(MachineIdLazy.Value); }
+            get { return ErrorReport.ShortCode(MachineIdLazy.Value); }
         }
 
         /// Appends the copyable short code to a user-facing message.
         public static string WithCode(string message) {
-            return BrileVel.Core.ErrorReport.WithCode(ShortCode, message);
+            return ErrorReport.WithCode(ShortCode, message);
         }
 
         public static void Report(string root, Catalog catalog, string category, string message,
                                   IDictionary<string, string> tags = null, string level = "error") {
             try {
                 List<string> urls = new List<string>();
-                foreach (string d in new[] { catalog == null ? null : catalog.Telemetry?.SentryDsn,
-                                              catalog == null ? null : catalog.Telemetry?.BugslyDsn }) {
-                    if (BrileVel.Core.ErrorReport.TryBuildEnvelopeUrl(d, out string u) && !urls.Contains(u)) urls.Add(u);
+                foreach (string d in new[] { catalog?.Telemetry?.SentryDsn, catalog?.Telemetry?.BugslyDsn }) {
+                    if (ErrorReport.TryBuildEnvelopeUrl(d, out string u) && !urls.Contains(u)) urls.Add(u);
                 }
                 // No valid DSN means telemetry is off. In that case nothing is counted, logged or
                 // written to the cooldown state.
@@ -63,24 +62,24 @@ namespace BrileVel.Win {
                 }
 
                 string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                BrileVel.Core.ErrorReport.Input input = new BrileVel.Core.ErrorReport.Input {
+                ErrorReport.Input input = new ErrorReport.Input {
                     EventId = Guid.NewGuid().ToString("N"),   // 32 lowercase hex, as Sentry requires
                     UtcNow = DateTime.UtcNow,
-                    Env = (catalog == null ? null : catalog.Env) ?? LauncherEnv.Env,
+                    Env = catalog?.Env ?? LauncherEnv.Env,
                     LauncherVersion = LauncherEnv.Version,
                     Category = category,
-                    Message = BrileVel.Core.ErrorReport.Redact(message, profile),
+                    Message = ErrorReport.Redact(message, profile),
                     Level = level,
                     // The tail rides along because a category alone rarely says what failed.
-                    LogTail = BrileVel.Core.ErrorReport.Redact(
-                        BrileVel.Core.ErrorReport.Tail(ReadLog(root), 16 * 1024), profile),
+                    LogTail = ErrorReport.Redact(
+                        ErrorReport.Tail(ReadLog(root), 16 * 1024), profile),
                     MachineId = MachineIdLazy.Value
                 };
                 input.Tags["os"] = Environment.OSVersion.VersionString;
                 if (tags != null) foreach (KeyValuePair<string, string> t in tags)
-                    input.Tags[t.Key] = BrileVel.Core.ErrorReport.Redact(t.Value, profile);
+                    input.Tags[t.Key] = ErrorReport.Redact(t.Value, profile);
 
-                string body = BrileVel.Core.ErrorReport.BuildEnvelope(input);
+                string body = ErrorReport.BuildEnvelope(input);
                 // The envelope is built on the caller's thread, and only the network sends run on
                 // the pool. Each URL is tried on its own, so one failing service does not stop the
                 // others.
@@ -104,13 +103,13 @@ namespace BrileVel.Win {
                 // The state lives under the install root, so the cooldown holds across launcher
                 // runs on this machine.
                 string statePath = Path.Combine(root, ".melsatec", "telemetry-state.txt");
-                Dictionary<string, DateTime> state = BrileVel.Core.ErrorReport.ParseCooldownState(
+                Dictionary<string, DateTime> state = ErrorReport.ParseCooldownState(
                     File.Exists(statePath) ? File.ReadAllText(statePath) : "");
                 DateTime now = DateTime.UtcNow;
-                if (!BrileVel.Core.ErrorReport.CooldownAllows(state, category, now)) return false;
-                if (!BrileVel.Core.ErrorReport.BudgetAllows(state, now, isWarning)) return false;
-                BrileVel.Core.ErrorReport.RecordSend(state, category, now);
-                Json.WriteFileAtomic(statePath, BrileVel.Core.ErrorReport.FormatCooldownState(state));
+                if (!ErrorReport.CooldownAllows(state, category, now)) return false;
+                if (!ErrorReport.BudgetAllows(state, now, isWarning)) return false;
+                ErrorReport.RecordSend(state, category, now);
+                Json.WriteFileAtomic(statePath, ErrorReport.FormatCooldownState(state));
                 return true;
             } catch (Exception) {
                 // A failure here stops the send rather than risking repeated reports that the
