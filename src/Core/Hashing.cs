@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 
@@ -113,9 +114,9 @@ namespace BrileVel.Core
         /// <summary>
         /// Only files that are missing, the wrong size, or have a different hash go here.
         /// </summary>
-        public readonly System.Collections.Generic.List<ManifestFile> ToDownload = new System.Collections.Generic.List<ManifestFile>();
-        public readonly System.Collections.Generic.List<string> ToDelete = new System.Collections.Generic.List<string>();
-        public readonly System.Collections.Generic.List<StateFile> UpToDate = new System.Collections.Generic.List<StateFile>();
+        public readonly List<ManifestFile> ToDownload = new List<ManifestFile>();
+        public readonly List<string> ToDelete = new List<string>();
+        public readonly List<StateFile> UpToDate = new List<StateFile>();
         public long DownloadBytes;
         /// <summary>
         /// UpToDate does not count toward IsEmpty: a plan with only up-to-date files has no work to

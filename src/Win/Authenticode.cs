@@ -85,8 +85,6 @@ namespace BrileVel.Win {
                 using (var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path))) {
                     return cert.Thumbprint;
                 }
-            } catch (System.Security.Cryptography.CryptographicException) {
-                return null;
             } catch (Exception) {
                 return null;
             } finally {

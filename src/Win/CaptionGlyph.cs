@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace BrileVel.Win
 {
     /// <summary>What a title-bar button glyph is drawn as.</summary>

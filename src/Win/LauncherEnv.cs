@@ -27,7 +27,7 @@ namespace BrileVel.Win {
         /// </summary>
         private static string Meta(string key) {
             foreach (AssemblyMetadataAttribute att in typeof(LauncherEnv).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>())
-                if (string.Equals(att.Key, key, System.StringComparison.Ordinal) && !string.IsNullOrWhiteSpace(att.Value)) return att.Value;
+                if (string.Equals(att.Key, key, StringComparison.Ordinal) && !string.IsNullOrWhiteSpace(att.Value)) return att.Value;
             return null;
         }
 
