@@ -14,8 +14,8 @@ namespace BrileVel.Core
         /// <summary>Install folder: 1 GiB.</summary>
         public const long InstallBytes = 1024L * 1024L * 1024L;
 
-        /// <summary>Data folder: 7,516,192,768 B.</summary>
-        public const long DataBytes = 7516192768L;
+        /// <summary>Data folder: 7 GiB.</summary>
+        public const long DataBytes = 7L * 1024L * 1024L * 1024L;
 
         /// <summary>One entry per distinct DRIVE in play.</summary>
         public sealed class DriveNeed

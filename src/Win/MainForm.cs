@@ -367,7 +367,7 @@ namespace BrileVel.Win
         {
             // Exe lookup order: the installed state first, then the manifest, then the catalog
             // entry. If none is set, do nothing.
-            var exe = _state != null ? _state.Exe : null;
+            var exe = _state?.Exe;
             if (exe == null) exe = _manifest?.Exe ?? _game?.Exe;
             if (string.IsNullOrEmpty(exe)) return;
 
@@ -388,7 +388,7 @@ namespace BrileVel.Win
             try
             {
                 GameProcess.Launch(_gameDir, exe, LauncherEnv.ExePath);
-                Log.Write(_root, "[PLAY] " + _game.Id + " v=" + (_state != null ? _state.Version : null) + " data=" + (dataDir ?? "LocalLow"));
+                Log.Write(_root, "[PLAY] " + _game.Id + " v=" + _state?.Version + " data=" + (dataDir ?? "LocalLow"));
                 // Auto-play closes the launcher after starting the game. A manual PLAY only
                 // minimises it, so polling continues.
                 if (_autoPlay) Close();
